@@ -151,17 +151,11 @@ namespace Cyravo.Ngv.States
                     }
                     else if (!value && m_Started)
                     {
-                        // Either branch ends with m_Freezed left false after the timer has
-                        // stopped. Each one first goes through Freezed = true while m_Started is
-                        // still true, so that a running timer adds its last span and disarms the
-                        // system timer.
-                        if(Freezed)
-                        {
-                            // Apply last start freeze state
-                            m_Freezed = false; 
-                            Freezed = true;
-                        }
-                        else
+                        // A running timer first goes through Freezed = true while m_Started is
+                        // still true, so that it adds its last span and disarms the system timer,
+                        // and ends with m_Freezed left false. A frozen timer did both when it was
+                        // frozen, so it keeps its counted time and stays frozen.
+                        if(!Freezed)
                         {
                             // Stop and freeze
                             Freezed = true;

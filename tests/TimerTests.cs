@@ -108,5 +108,20 @@ namespace Cyravo.Ngv.States.Tests
             Timer.DeleteTimer("t.global");
             Timer.DeleteTimer("t.global.made");
         }
+
+        [Fact]
+        public void StoppingAFrozenTimerKeepsItsCountedTime()
+        {
+            Timer t = Timer.GetTimer("t.stopfrozen");
+            t.Duration = TimeSpan.FromSeconds(10);
+            t.Started = true;
+            Thread.Sleep(300);
+            t.Freezed = true;
+            Thread.Sleep(500);
+            t.Started = false;
+
+            Assert.InRange(t.TimeElapsed(DateTime.Now), TimeSpan.FromMilliseconds(250), TimeSpan.FromMilliseconds(600));
+            Timer.DeleteTimer("t.stopfrozen");
+        }
     }
 }
