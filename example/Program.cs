@@ -32,8 +32,7 @@ namespace Example
             trs.SetTrsPeriod("Cycle", data);
 
             trs.SetTrsContext(ETrsContext.Maintenance);
-            Console.WriteLine("Context {0}, phase {1}; journal copy {2}",
-                trs.GetTrsContext(), trs.GetTrsPhase(), Trs.TrsFilePathByDate(DateTime.UtcNow));
+            Console.WriteLine("Context {0}, phase {1}", trs.GetTrsContext(), trs.GetTrsPhase());
 
             trs.Dispose();
         }
