@@ -18,7 +18,10 @@ namespace Example
             Trace.Listeners.Add(new ConsoleTraceListener());
             TraqueSwitch.GetSwitch("NgvStates").Level = TraceLevel.Info;
 
+            // A journal left by an earlier run restores its context, Maintenance here, in which
+            // the timers are frozen: back to Production to watch.
             Trs trs = new Trs(new Factory());
+            trs.SetTrsContext(ETrsContext.Production);
 
             // A one-second watcher, watched in and left past its timeout.
             trs.WatcherOn("Cycle", 1, 0, false);
