@@ -239,8 +239,11 @@ namespace Cyravo.Ngv.States
                                     if (delta < TimeSpan.Zero)
                                         delta = TimeSpan.Zero;
 
+                                    // A due time beyond the system timer's range (about 49.7 days),
+                                    // such as the default TimeSpan.MaxValue, leaves it unarmed, so
+                                    // the timer only counts.
                                     long remains = (long)delta.TotalMilliseconds;
-                                    m_SystemTimer.Change(remains, -1);  // change 'duetime', set 'period' to dont't care
+                                    m_SystemTimer.Change(remains > 4294967294 ? Timeout.Infinite : remains, -1);  // change 'duetime', set 'period' to dont't care
                                     string text = string.Format("<NgvStates/>: Timer {0} unfreezed, {1} ms remaining.",
                                                                 Name, remains);
                                     Trace.WriteLineIf(m_Traqueur.TraceInfo, new Stamp(text));

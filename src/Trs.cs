@@ -123,9 +123,9 @@ namespace Cyravo.Ngv.States
                         m_Watchers = null;
                     }
                     
-                    // The context held in m_contextToDispose is not disposed here. Only the
-                    // current context is.
-                    IDisposable iDisposableTrsContext = (m_TrsContext as IDisposable);
+                    // Reading TrsContext first disposes the context staged in m_contextToDispose,
+                    // then the current context is disposed.
+                    IDisposable iDisposableTrsContext = (TrsContext as IDisposable);
                     if( iDisposableTrsContext != null )
                         iDisposableTrsContext.Dispose();
 

@@ -27,8 +27,8 @@ namespace Cyravo.Ngv.States
         }
 
         /// <summary>
-        /// If the XML cannot be parsed, the error is only traced and m_Diag stays null. Any
-        /// property access afterwards then throws NullReferenceException.
+        /// If the XML cannot be parsed, the error is traced and the empty document takes its place,
+        /// so the properties read their defaults.
         /// </summary>
         public TrsData(string xmlData)
         {
@@ -51,6 +51,9 @@ namespace Cyravo.Ngv.States
             {
                 string warningTrq = string.Format("<NgvStates/>: TrsData: {0} / {1}", exc.GetType(), exc.Message);
                 Trace.WriteLineIf(m_Traqueur.TraceWarning, new Cyravo.Ngv.Traqueur.Stamp(warningTrq));
+
+                m_Doc.LoadXml(m_EmptyDoc);
+                m_Diag = m_Doc.DocumentElement.SelectSingleNode("//DIALOG") as XmlElement;
             }
         }
         #endregion
@@ -163,7 +166,7 @@ namespace Cyravo.Ngv.States
                 {
                     string value = m_Diag.GetAttribute("TimeStamp");
                     if (!string.IsNullOrEmpty(value))
-                        result = DateTime.Parse(value, CultureInfo.InvariantCulture);
+                        result = DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 }
                 catch
                 {
@@ -175,7 +178,7 @@ namespace Cyravo.Ngv.States
             set
             {
                 // Round-trip format "o" keeps the Kind and full precision, for example
-                // 2020-01-02T03:04:05.0000000+01:00. DateTime.Parse reads it back.
+                // 2020-01-02T03:04:05.0000000+01:00. DateTime.Parse reads it back with the same Kind.
                 m_Diag.SetAttribute("TimeStamp", value.ToString("o", CultureInfo.InvariantCulture));
             }
         }

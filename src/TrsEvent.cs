@@ -120,7 +120,7 @@ namespace Cyravo.Ngv.States
 					{
 						string timeStrValue = m_Event.GetAttribute( "Time" );
 
-						m_TimeStamp = System.DateTime.Parse( timeStrValue, CultureInfo.InvariantCulture );
+						m_TimeStamp = System.DateTime.Parse( timeStrValue, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind );
 					
 						m_TimeStampInitialized = true;
 					}

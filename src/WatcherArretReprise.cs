@@ -143,9 +143,8 @@ namespace Cyravo.Ngv.States
         }
 
         /// <summary>
-        /// Stop can go to Retry (a WatchOut came before the expiry) or to Ask (Arret expired). Stop
-        /// never goes straight to Idle, so Abort while in Stop leaves the state as it is and the
-        /// timers running.
+        /// Stop can go to Retry (a WatchOut came before the expiry), to Ask (Arret expired) or, on
+        /// Abort, to Idle, which stops the timers.
         /// </summary>
         private EWatcherState _TransitionFromStop(EWatcherState aVenir)
         {
@@ -157,6 +156,13 @@ namespace Cyravo.Ngv.States
             }
             else if (aVenir == EWatcherState.Ask)
             {
+                suivant = aVenir;
+            }
+            else if (aVenir == EWatcherState.Idle)
+            {
+                // Arret des timers Reprise et Garde
+                TimerReprise.Reset();
+                TimerArret.Reset();
                 suivant = aVenir;
             }
 

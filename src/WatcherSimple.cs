@@ -47,7 +47,7 @@ namespace Cyravo.Ngv.States
         {
             string text = string.Format("<NgvStates/>: Watcher {0} Abort requested.", Name);
             Trace.WriteLineIf(m_Traqueur.TraceInfo, new Stamp(text));
-            LeTimer.Started = false; // still aborting
+            LeTimer.Reset(); // stops and clears the timer, so an aborted watch holds no data
         }
 
         public TimeSpan TimeElapsed(DateTime to)

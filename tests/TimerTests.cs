@@ -56,6 +56,13 @@ namespace Cyravo.Ngv.States.Tests
             Timer.DeleteTimer("t.named");
             Assert.NotSame(t, Timer.GetTimer("t.named"));
             Timer.DeleteTimer("t.named");
+
+            // With no Duration set, a timer only counts.
+            Timer unset = Timer.GetTimer("t.unset");
+            unset.Started = true;
+            Assert.False(unset.HasElapsed);
+            Assert.True(unset.TimeElapsed(DateTime.Now.AddMilliseconds(1)) > TimeSpan.Zero);
+            Timer.DeleteTimer("t.unset");
         }
 
         [Fact]

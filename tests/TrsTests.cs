@@ -152,6 +152,10 @@ namespace Cyravo.Ngv.States.Tests
             Assert.Equal(Timer.GetTimer("simple").StartedAt, data.TimeStamp);
             Assert.True(m_Trs.WatchOut("simple"));
 
+            // Its period journaled, the watcher holds no more data.
+            m_Trs.SetTrsPeriod("simple", data);
+            Assert.Null(m_Trs.GetTrsData("simple"));
+
             m_Trs.WatcherOff("simple");
             Assert.False(m_Trs.WatchOut("simple"));
         }
@@ -208,6 +212,12 @@ namespace Cyravo.Ngv.States.Tests
             bare.Code = "X";
             Assert.Contains("<DIALOG Code=\"X\" />", bare.ToXml());
             Assert.Equal(ETrsContext.Unknown, bare.Context);
+
+            // Text that is not XML reads as an empty DIALOG.
+            TrsData bad = new TrsData("");
+            Assert.Equal(ETrsContext.Unknown, bad.Context);
+            bad.Code = "Y";
+            Assert.Equal("Y", bad.Code);
         }
 
         [Fact]

@@ -48,6 +48,13 @@ namespace Cyravo.Ngv.States.Tests
                 w.Abort();
                 Assert.False(w.IsTimeoutElapsed);
                 Assert.Equal(TimeSpan.Zero, w.TimeElapsed(DateTime.Now));
+
+                // Aborted while watched in, Arret stops and does not move the watcher to Ask.
+                w.WatchIn();
+                w.Abort();
+                Thread.Sleep(700);
+                Assert.False(w.IsTimeoutElapsed);
+                Assert.Equal(TimeSpan.Zero, w.TimeElapsed(DateTime.Now));
             }
         }
 
