@@ -188,7 +188,7 @@ namespace Cyravo.Ngv.States
                             long elapsed = (long)m_LastElapsedDuration.TotalMilliseconds;
                             if (!HasElapsed)
                             {
-                                m_SystemTimer.Change(-1, -1);
+                                m_SystemTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                 // A negative Duration means no expiry, so the timer is never armed
                                 // and only the elapsed time is tracked.
                                 if (Duration >= TimeSpan.Zero)
@@ -243,7 +243,7 @@ namespace Cyravo.Ngv.States
                                     // such as the default TimeSpan.MaxValue, leaves it unarmed, so
                                     // the timer only counts.
                                     long remains = (long)delta.TotalMilliseconds;
-                                    m_SystemTimer.Change(remains > 4294967294 ? Timeout.Infinite : remains, -1);  // change 'duetime', set 'period' to dont't care
+                                    m_SystemTimer.Change(remains > 4294967294 ? Timeout.Infinite : remains, Timeout.Infinite);  // change 'duetime', set 'period' to dont't care
                                     string text = string.Format("<NgvStates/>: Timer {0} unfreezed, {1} ms remaining.",
                                                                 Name, remains);
                                     Trace.WriteLineIf(m_Traqueur.TraceInfo, new Stamp(text));
