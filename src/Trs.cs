@@ -357,8 +357,8 @@ namespace Cyravo.Ngv.States
         {
             if (trsData != null)
             {
-                DateTime timeUtc = DateTime.Now;
-                TimeSpan duration = (timeUtc - trsData.TimeStamp);
+                DateTime time = DateTime.Now;
+                TimeSpan duration = (time - trsData.TimeStamp);
 
                 if (duration > m_MinDuree)
                 {
@@ -383,7 +383,7 @@ namespace Cyravo.Ngv.States
                     trsEvent.Append();
 
                     // Journal TRS : Ralenti - Etat/Contexte !
-                    TrsEvent trsEvent2 = new TrsEvent(timeUtc);
+                    TrsEvent trsEvent2 = new TrsEvent(time);
                     trsEvent2.PreviousContext = trsEvent.Context;
                     // The second event swaps context and phase back. Code and comment go only on
                     // this closing event.
