@@ -543,7 +543,7 @@ namespace Cyravo.Ngv.States
         /// </summary>
         public void WatcherOn( string name, int tmoInSeconds, int tmo2InSeconds, bool mustWarn )
         {
-            IWatcher watcher = GetWatcher(name, tmoInSeconds, tmo2InSeconds);
+            GetWatcher(name, tmoInSeconds, tmo2InSeconds);
         }
 
         public void WatchIn( string name )
